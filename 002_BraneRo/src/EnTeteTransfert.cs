@@ -1,0 +1,14 @@
+namespace BraneRo;
+
+/// <summary>
+/// En-tete envoye en texte sur le canal de donnees avant de streamer les octets
+/// d'un fichier. Permet au receveur de creer le fichier a la bonne taille.
+/// </summary>
+public record EnTeteFichier(
+    string TransfertId,
+    string CheminRelatif,
+    long Taille
+);
+
+/// <summary>Marqueur de fin de transfert.</summary>
+public record FinTransfert(string TransfertId);

@@ -1,0 +1,3 @@
+namespace BraneRo.Networking;
+
+public record EnrollmentResult(bool Succes, string CodeErreur);
