@@ -9,7 +9,8 @@ internal static class Initialisation
     internal static void PointerHomeVersDossierTemporaire()
     {
         string home = Path.Combine(Path.GetTempPath(), "tests-galmevio-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
+        // LocalApplicationData n'est rendu que s'il existe deja, comme dans un vrai profil.
+        Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
     }
