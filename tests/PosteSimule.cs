@@ -55,6 +55,15 @@ internal sealed class PosteSimule : IDisposable
         return poste;
     }
 
+    /// <summary>Un recepteur de transfert branche sur le canal de fichiers du poste.</summary>
+    public TransfertRecepteur RecevoirFichiers(string destination)
+    {
+        var recepteur = new TransfertRecepteur(destination);
+        Fichiers.onmessage += (_, protocole, donnees) =>
+            recepteur.TraiterMessage(protocole == DataChannelPayloadProtocols.WebRTC_Binary, donnees);
+        return recepteur;
+    }
+
     public void Dispose() => Pilote.Dispose();
 
     /// <summary>Le canal de fichiers du poste, vu par un <see cref="TransfertEmetteur"/>.</summary>

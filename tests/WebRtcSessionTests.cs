@@ -123,9 +123,7 @@ public class WebRtcSessionTests
         using var poste = await PosteSimule.ConnecterAsync();
         string source = CreerFichier(40_000);
         string destination = Directory.CreateTempSubdirectory().FullName;
-        var recepteur = new TransfertRecepteur(destination);
-        poste.Fichiers.onmessage += (_, protocole, donnees) =>
-            recepteur.TraiterMessage(protocole == SIPSorcery.Net.DataChannelPayloadProtocols.WebRTC_Binary, donnees);
+        var recepteur = poste.RecevoirFichiers(destination);
         string? termine = null;
         recepteur.TransfertTermine += chemin => termine = chemin;
         var progression = new List<long>();
@@ -169,9 +167,7 @@ public class WebRtcSessionTests
         using var poste = await PosteSimule.ConnecterAsync();
         string source = CreerFichier(200_000);
         string destination = Directory.CreateTempSubdirectory().FullName;
-        var recepteur = new TransfertRecepteur(destination);
-        poste.Fichiers.onmessage += (_, protocole, donnees) =>
-            recepteur.TraiterMessage(protocole == SIPSorcery.Net.DataChannelPayloadProtocols.WebRTC_Binary, donnees);
+        var recepteur = poste.RecevoirFichiers(destination);
         var erreurs = new List<string>();
         recepteur.Erreur += erreurs.Add;
         recepteur.Progression += (recus, _) =>
