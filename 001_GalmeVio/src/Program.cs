@@ -61,8 +61,8 @@ internal static class Program
                 {
                     // 9 restores a minimized window; without it the focused window would stay
                     // minimized.
-                    ShowWindow(p.MainWindowHandle, 9 /* SW_RESTORE */);
-                    SetForegroundWindow(p.MainWindowHandle);
+                    NativeMethods.ShowWindow(p.MainWindowHandle, NativeMethods.SW_RESTORE);
+                    NativeMethods.SetForegroundWindow(p.MainWindowHandle);
                     return;
                 }
             }
