@@ -43,8 +43,9 @@ public class HubSignalisation : Hub
             }
             _etat.ConnexionsCompte.Remove(Connexion);
             terminees = _etat.Sessions
-                .Where(s => s.Value.AutreBout(Connexion) is not null)
-                .Select(s => (s.Key, s.Value.AutreBout(Connexion)!))
+                .Select(s => (SessionId: s.Key, AutreBout: s.Value.AutreBout(Connexion)))
+                .Where(s => s.AutreBout is not null)
+                .Select(s => (s.SessionId, s.AutreBout!))
                 .ToList();
             terminees.ForEach(s => _etat.Sessions.Remove(s.SessionId));
         }
