@@ -13,7 +13,6 @@ public class RTCPeerConnection
 
     private readonly string _nom = Guid.NewGuid().ToString("N");
     private readonly List<RTCDataChannel> _canaux = new();
-    private readonly List<RTCIceCandidateInit> _candidatsDistants = new();
     private RTCPeerConnection? _distant;
 
     public RTCPeerConnectionState connectionState { get; private set; } = RTCPeerConnectionState.@new;
@@ -84,7 +83,10 @@ public class RTCPeerConnection
         }
     }
 
-    public void addIceCandidate(RTCIceCandidateInit candidat) => _candidatsDistants.Add(candidat);
+    /// <summary>Sans reseau, un candidat n'a rien a joindre : il est accepte tel quel.</summary>
+    public void addIceCandidate(RTCIceCandidateInit candidat)
+    {
+    }
 
     // Cote offrant : chaque canal cree ici recoit un jumeau du meme libelle chez le repondant.
     private void Apparier(RTCPeerConnection repondant)
