@@ -15,7 +15,7 @@ public record ResultatMiseAJour(string? Erreur, bool DisponibleNouvelleVersion, 
 /// </summary>
 public static class MiseAJourVerificateur
 {
-    private const string UrlService = "https://service.example/mise-a-jour/";
+    private static readonly string UrlService = (Environment.GetEnvironmentVariable("GALMEVIO_SERVICE") ?? "https://service.example") + "/mise-a-jour/";
 
     /// <summary>Ne leve jamais : un echec est rapporte dans <see cref="ResultatMiseAJour.Erreur"/>.</summary>
     public static async Task<ResultatMiseAJour> VerifierAsync(string application, Version versionLocale)

@@ -30,6 +30,7 @@ namespace GalmeVio.WpfUI;
 public partial class MainWindow : Window
 {
     private const string CheminLicenceLocale = @"C:\ProgramData\xdlic_XRC.dat";
+    private static readonly string UrlService = Environment.GetEnvironmentVariable("GALMEVIO_SERVICE") ?? "https://service.example";
 
     private readonly string _monMachineId;
     private SignalingClient? _signalisation;
@@ -193,7 +194,7 @@ public partial class MainWindow : Window
         var licence = LicenseFile.Lire(CheminLicenceLocale);
         var licenceValide = licence is not null && LicenseVerifier.Verifier(licence, _monMachineId);
 
-        _signalisation = new SignalingClient("https://service.example/hub/signaling");
+        _signalisation = new SignalingClient(UrlService + "/hub/signaling");
         _signalisation.SdpRecu += msg => Dispatcher.Invoke(() =>
         {
             var onglet = _onglets.FirstOrDefault(o => o.SessionId == msg.SessionId);
@@ -967,7 +968,7 @@ public partial class MainWindow : Window
         {
             using var gestionnaire = new HttpClientHandler { CheckCertificateRevocationList = false };
             using var client = new HttpClient(gestionnaire) { Timeout = TimeSpan.FromSeconds(5) };
-            var json = await client.GetStringAsync("https://service.example/parametre/aide-connexion");
+            var json = await client.GetStringAsync(UrlService + "/parametre/aide-connexion");
             using var document = System.Text.Json.JsonDocument.Parse(json);
             if (document.RootElement.TryGetProperty("valeur", out var valeurElement) &&
                 valeurElement.GetString() is { Length: > 0 } valeurTrouvee)
@@ -1987,7 +1988,7 @@ public partial class MainWindow : Window
             var fichier = new ByteArrayContent(octets);
             contenu.Add(fichier, "fichier", System.IO.Path.GetFileName(_cheminLogoMarqueChoisi));
 
-            var reponse = await client.PostAsync("https://service.example/compte/logo", contenu);
+            var reponse = await client.PostAsync(UrlService + "/compte/logo", contenu);
             if (reponse.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
                 TxtStatutMarque.Text = "Email ou mot de passe incorrect.";
