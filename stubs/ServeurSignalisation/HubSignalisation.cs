@@ -8,14 +8,25 @@ namespace ServeurSignalisation;
 
 public class HubSignalisation : Hub
 {
-    private readonly EtatSignalisation _etat;
+    private const string NonIdentifie = "Identifiez-vous d'abord sur votre compte.";
+    private const string NonEntreprise = "Reserve a l'administration du compte.";
+    private const string PosteMotDePasseChange =
+        "Ce poste n'est plus joignable directement depuis la liste - reconnectez-vous avec son mot de passe actuel.";
 
-    public HubSignalisation(EtatSignalisation etat)
+    private readonly EtatSignalisation _etat;
+    private readonly ILogger<HubSignalisation> _journal;
+
+    public HubSignalisation(EtatSignalisation etat, ILogger<HubSignalisation> journal)
     {
         _etat = etat;
+        _journal = journal;
     }
 
     private string Connexion => Context.ConnectionId;
+
+    private bool Identifie => _etat.ConnexionsCompte.ContainsKey(Connexion);
+
+    private bool Entreprise => _etat.ConnexionsCompte.TryGetValue(Connexion, out Identifiant? identifiant) && identifiant is null;
 
     /// <summary>Le poste est en ligne sur cette connexion ; un nouvel enregistrement remplace l'ancienne.</summary>
     public void RegisterClient(RegisterClientRequest requete)
@@ -61,19 +72,12 @@ public class HubSignalisation : Hub
     {
         lock (_etat.Verrou)
         {
-            bool compte = _etat.Email != "" && string.Equals(requete.Email, _etat.Email, StringComparison.OrdinalIgnoreCase);
-            TypeCompte? type =
-                compte && string.Equals(requete.Identifiant, _etat.Email, StringComparison.OrdinalIgnoreCase)
-                    && requete.MotDePasse == _etat.MotDePasse ? TypeCompte.Entreprise
-                : compte && _etat.Identifiants.TryGetValue(requete.Identifiant, out string? motDePasse)
-                    && requete.MotDePasse == motDePasse ? TypeCompte.Standard
-                : null;
-            if (type is null)
+            if (!_etat.Authentifier(requete, out Identifiant? identifiant))
             {
                 return new ConnexionCompteResponse(false, "Compte, identifiant ou mot de passe incorrect.", TypeCompte.Standard, null);
             }
-            _etat.ConnexionsCompte.Add(Connexion);
-            return new ConnexionCompteResponse(true, null, type.Value, null);
+            _etat.ConnexionsCompte[Connexion] = identifiant;
+            return new ConnexionCompteResponse(true, null, identifiant is null ? TypeCompte.Entreprise : TypeCompte.Standard, null);
         }
     }
 
@@ -81,9 +85,9 @@ public class HubSignalisation : Hub
     {
         lock (_etat.Verrou)
         {
-            if (!_etat.ConnexionsCompte.Contains(Connexion))
+            if (!Identifie)
             {
-                return new RattacherPosteResponse(false, "Identifiez-vous d'abord sur votre compte.");
+                return new RattacherPosteResponse(false, NonIdentifie);
             }
             if (!_etat.Postes.TryGetValue(requete.PersistentId, out Poste? poste)
                 || !string.Equals(poste.MotDePasseHash, requete.MotDePasseHash, StringComparison.OrdinalIgnoreCase))
@@ -91,6 +95,7 @@ public class HubSignalisation : Hub
                 return new RattacherPosteResponse(false, "Identifiant de poste ou mot de passe incorrect.");
             }
             poste.Rattache = true;
+            poste.MotDePasseHashRattachement = requete.MotDePasseHash;
             poste.Libelle = requete.Libelle ?? poste.Libelle;
             return new RattacherPosteResponse(true, null);
         }
@@ -100,12 +105,12 @@ public class HubSignalisation : Hub
     {
         lock (_etat.Verrou)
         {
-            if (!_etat.ConnexionsCompte.Contains(Connexion))
+            if (!Identifie)
             {
                 return [];
             }
             return _etat.Postes.Values.Where(p => p.Rattache)
-                .Select(p => new PosteCompteInfo(p.PersistentId, p.Libelle, p.ConnectionId is not null, null, p.EstEnAns))
+                .Select(p => new PosteCompteInfo(p.PersistentId, p.Libelle, p.ConnectionId is not null, p.GroupId, p.EstEnAns))
                 .ToList();
         }
     }
@@ -116,10 +121,13 @@ public class HubSignalisation : Hub
         string? connexionPoste;
         lock (_etat.Verrou)
         {
-            connexionPoste = _etat.ConnexionsCompte.Contains(Connexion)
-                && _etat.Postes.TryGetValue(requete.PersistentId, out Poste? poste) && poste.Rattache
-                ? poste.ConnectionId
-                : null;
+            Poste? poste = Identifie ? _etat.Postes.GetValueOrDefault(requete.PersistentId) : null;
+            if (poste is { Rattache: true }
+                && !string.Equals(poste.MotDePasseHash, poste.MotDePasseHashRattachement, StringComparison.OrdinalIgnoreCase))
+            {
+                return new ConnectResult(false, null, null, PosteMotDePasseChange);
+            }
+            connexionPoste = poste is { Rattache: true } ? poste.ConnectionId : null;
             if (connexionPoste is null)
             {
                 return new ConnectResult(false, null, null, "Poste inconnu de ce compte ou hors ligne.");
@@ -184,6 +192,183 @@ public class HubSignalisation : Hub
                 poste.EstEnAns = false;
             }
         }
+    }
+
+    public List<AccountGroupInfo> ListerGroupesCompte()
+    {
+        lock (_etat.Verrou)
+        {
+            return Identifie ? _etat.Groupes.Select(g => new AccountGroupInfo(g.Key, g.Value)).ToList() : [];
+        }
+    }
+
+    /// <summary>Null si le nom est vide ou deja pris.</summary>
+    public AccountGroupInfo? CreerGroupe(CreerGroupeRequest requete)
+    {
+        lock (_etat.Verrou)
+        {
+            if (!Identifie || NomGroupeRefuse(requete.Nom, null) is not null)
+            {
+                return null;
+            }
+            var groupe = new AccountGroupInfo(Guid.NewGuid().ToString("N"), requete.Nom.Trim());
+            _etat.Groupes[groupe.Id] = groupe.Nom;
+            return groupe;
+        }
+    }
+
+    public GroupeActionResponse RenommerGroupe(RenommerGroupeRequest requete)
+    {
+        lock (_etat.Verrou)
+        {
+            string? erreur = !Identifie ? NonIdentifie
+                : !_etat.Groupes.ContainsKey(requete.GroupId) ? "Groupe inconnu."
+                : NomGroupeRefuse(requete.NouveauNom, requete.GroupId);
+            if (erreur is null)
+            {
+                _etat.Groupes[requete.GroupId] = requete.NouveauNom.Trim();
+            }
+            return new GroupeActionResponse(erreur is null, erreur);
+        }
+    }
+
+    private string? NomGroupeRefuse(string? nom, string? groupId) =>
+        string.IsNullOrWhiteSpace(nom) ? "Le nom du groupe est vide."
+        : _etat.Groupes.Any(g => g.Key != groupId && string.Equals(g.Value, nom.Trim(), StringComparison.OrdinalIgnoreCase))
+            ? "Un groupe porte deja ce nom."
+        : null;
+
+    /// <summary>Un GroupId null retire le poste de son groupe.</summary>
+    public GroupeActionResponse AssignerGroupePoste(AssignerGroupePosteRequest requete) =>
+        SurPosteRattache(requete.PersistentId, poste =>
+        {
+            if (requete.GroupId is not null && !_etat.Groupes.ContainsKey(requete.GroupId))
+            {
+                return "Groupe inconnu.";
+            }
+            poste.GroupId = requete.GroupId;
+            return null;
+        });
+
+    public GroupeActionResponse RenommerPoste(RenommerPosteRequest requete) =>
+        SurPosteRattache(requete.PersistentId, poste =>
+        {
+            poste.Libelle = requete.Libelle;
+            return null;
+        });
+
+    public GroupeActionResponse SupprimerPosteCompte(SupprimerPosteCompteRequest requete) =>
+        SurPosteRattache(requete.PersistentId, poste =>
+        {
+            poste.Rattache = false;
+            poste.GroupId = null;
+            return null;
+        });
+
+    /// <summary>Applique l'action (qui rend une erreur ou null) a un poste rattache au compte.</summary>
+    private GroupeActionResponse SurPosteRattache(string persistentId, Func<Poste, string?> action)
+    {
+        lock (_etat.Verrou)
+        {
+            string? erreur = !Identifie ? NonIdentifie
+                : _etat.Postes.GetValueOrDefault(persistentId) is { Rattache: true } poste ? action(poste)
+                : "Poste inconnu de ce compte.";
+            return new GroupeActionResponse(erreur is null, erreur);
+        }
+    }
+
+    /// <summary>Le mot de passe du compte pour une connexion Entreprise, celui de l'identifiant pour une Standard.</summary>
+    public ChangerMotDePasseResponse ChangerMotDePasse(ChangerMotDePasseRequest requete)
+    {
+        lock (_etat.Verrou)
+        {
+            if (!_etat.ConnexionsCompte.TryGetValue(Connexion, out Identifiant? identifiant))
+            {
+                return new ChangerMotDePasseResponse(false, NonIdentifie);
+            }
+            if (requete.AncienMotDePasse != (identifiant?.MotDePasse ?? _etat.MotDePasse))
+            {
+                return new ChangerMotDePasseResponse(false, "Ancien mot de passe incorrect.");
+            }
+            if (identifiant is null)
+            {
+                _etat.MotDePasse = requete.NouveauMotDePasse;
+            }
+            else
+            {
+                identifiant.MotDePasse = requete.NouveauMotDePasse;
+            }
+            return new ChangerMotDePasseResponse(true, null);
+        }
+    }
+
+    public List<IdentifiantInfo> ListerIdentifiants()
+    {
+        lock (_etat.Verrou)
+        {
+            return Entreprise ? _etat.Identifiants.Select(i => new IdentifiantInfo(i.Id, i.Alias)).ToList() : [];
+        }
+    }
+
+    public CreerIdentifiantResponse CreerIdentifiant(CreerIdentifiantRequest requete)
+    {
+        lock (_etat.Verrou)
+        {
+            string? erreur = !Entreprise ? NonEntreprise : AliasRefuse(requete.Alias, null);
+            if (erreur is null)
+            {
+                _etat.Identifiants.Add(new Identifiant
+                {
+                    Id = Guid.NewGuid().ToString("N"),
+                    Alias = requete.Alias.Trim(),
+                    MotDePasse = requete.MotDePasse
+                });
+            }
+            return new CreerIdentifiantResponse(erreur is null, erreur);
+        }
+    }
+
+    /// <summary>Un alias ou un mot de passe null reste inchange ; les connexions ouvertes sous cet identifiant sont revoquees.</summary>
+    public async Task<RenommerIdentifiantResponse> RenommerIdentifiant(RenommerIdentifiantRequest requete)
+    {
+        List<string> revoquees;
+        lock (_etat.Verrou)
+        {
+            Identifiant? identifiant = _etat.Identifiants.FirstOrDefault(i => i.Id == requete.IdentifiantId);
+            string? erreur = !Entreprise ? NonEntreprise
+                : identifiant is null ? "Identifiant inconnu."
+                : requete.NouvelAlias is null ? null
+                : AliasRefuse(requete.NouvelAlias, identifiant);
+            if (erreur is not null)
+            {
+                return new RenommerIdentifiantResponse(false, erreur);
+            }
+            identifiant!.Alias = requete.NouvelAlias?.Trim() ?? identifiant.Alias;
+            identifiant.MotDePasse = requete.NouveauMotDePasse ?? identifiant.MotDePasse;
+            revoquees = _etat.ConnexionsCompte.Where(c => c.Value == identifiant).Select(c => c.Key).ToList();
+            revoquees.ForEach(c => _etat.ConnexionsCompte.Remove(c));
+        }
+        await Clients.Clients(revoquees).SendAsync("CompteRevoque");
+        return new RenommerIdentifiantResponse(true, null);
+    }
+
+    private string? AliasRefuse(string? alias, Identifiant? identifiant) =>
+        string.IsNullOrWhiteSpace(alias) ? "L'identifiant est vide."
+        : _etat.TrouverIdentifiant(alias.Trim()) is { } existant && existant != identifiant ? "Cet identifiant existe deja."
+        : null;
+
+    /// <summary>Le remplacant n'envoie pas de courriel : l'adresse est ecrite dans son journal.</summary>
+    public EnvoyerLienAffiliationResponse EnvoyerLienAffiliation(EnvoyerLienAffiliationRequest requete)
+    {
+        lock (_etat.Verrou)
+        {
+            if (!Identifie)
+            {
+                return new EnvoyerLienAffiliationResponse(false, NonIdentifie);
+            }
+        }
+        _journal.LogInformation("Lien d'affiliation a envoyer a {Email}", requete.EmailClient);
+        return new EnvoyerLienAffiliationResponse(true, null);
     }
 
     /// <summary>Remplacant d'un serveur de licences : l'essai gratuit est toujours refuse.</summary>
