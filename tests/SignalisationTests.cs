@@ -69,7 +69,9 @@ public class SignalisationTests(ServeurFixture serveur) : IClassFixture<ServeurF
         pilote.CandidatIceRecu += m => icePilote.TrySetResult(m);
         pilote.SessionTerminee += sessionId => fin.TrySetResult(sessionId);
 
-        Assert.Contains(await pilote.ListerPostesCompteAsync() ?? [], p => p.PersistentId == id && p.EnLigne);
+        var groupe = await pilote.CreerGroupeAsync("Atelier");
+        Assert.Equal(new GroupeActionResponse(true, null), await pilote.AssignerGroupePosteAsync(id, groupe!.Id));
+        Assert.Contains(await pilote.ListerPostesCompteAsync() ?? [], p => p.PersistentId == id && p.EnLigne && p.GroupId == groupe.Id);
         var resultat = await pilote.ConnecterPosteCompteAsync(id);
         Assert.True(resultat!.Success);
         var (sessionDemandee, turn) = await demande.Task.WaitAsync(Delai);
@@ -104,5 +106,26 @@ public class SignalisationTests(ServeurFixture serveur) : IClassFixture<ServeurF
 
         Assert.Equal(new EnrollmentResult(true, ""), await EnrollmentReporter.SignalerRegisterAsync(serveur.UrlHub, id));
         Assert.Contains(await pilote.ListerPostesCompteAsync() ?? [], p => p.PersistentId == id && p.EstEnAns);
+    }
+
+    [Fact]
+    public async Task RenommerIdentifiant_NouveauMotDePasse_RevoqueSesConnexionsEtRefuseLAncien()
+    {
+        await using var administration = new PiloteSignalisation(serveur.UrlHub);
+        await using var employe = new PiloteSignalisation(serveur.UrlHub);
+        await administration.DemarrerAsync();
+        await employe.DemarrerAsync();
+        var revoque = new TaskCompletionSource();
+        employe.CompteRevoque += () => revoque.TrySetResult();
+
+        var connexion = await administration.ConnexionCompteAsync("compte@test.fr", "compte@test.fr", "secret");
+        Assert.Equal(TypeCompte.Entreprise, connexion!.Type);
+        Assert.Equal(new CreerIdentifiantResponse(true, null), await administration.CreerIdentifiantAsync("marie", "mdp-marie"));
+        Assert.True((await employe.ConnexionCompteAsync("compte@test.fr", "marie", "mdp-marie"))!.Succes);
+        var marie = Assert.Single(await administration.ListerIdentifiantsAsync() ?? [], i => i.Alias == "marie");
+        Assert.Equal(new RenommerIdentifiantResponse(true, null), await administration.RenommerIdentifiantAsync(marie.Id, null, "mdp-nouveau"));
+
+        await revoque.Task.WaitAsync(Delai);
+        Assert.False((await employe.ConnexionCompteAsync("compte@test.fr", "marie", "mdp-marie"))!.Succes);
     }
 }
