@@ -63,6 +63,9 @@ public class TransfertRecepteur
                 _octetsRecusTotal = 0;
                 _transfertCompresse = entete.Compresse;
                 _nomRacineAnnoncee = entete.NomRacine;
+                // Le fichier du transfert precedent est termine : une annulation ou une erreur de
+                // celui-ci ne doit pas le supprimer.
+                _cheminFichierCourant = null;
                 Directory.CreateDirectory(_dossierDestination);
                 TransfertDemarre?.Invoke(entete.NomRacine);
             }
@@ -83,7 +86,7 @@ public class TransfertRecepteur
                     string cheminExtraction = Path.Combine(_dossierDestination, _nomRacineAnnoncee ?? "");
                     try
                     {
-                        ZipFile.ExtractToDirectory(cheminZip, cheminExtraction, overwriteFiles: true);
+                        ZipFile.ExtractToDirectory(cheminZip, CheminDans(_dossierDestination, cheminExtraction), overwriteFiles: true);
                     }
                     finally
                     {
@@ -117,11 +120,11 @@ public class TransfertRecepteur
         if (_transfertCompresse)
         {
             // Fichier compresse : on le recoit tel quel (zip) en temporaire, extraction apres FIN.
-            cheminLocal = Path.Combine(Path.GetTempPath(), "CymeDorRemote_" + entete.TransfertId + "_reception.zip");
+            cheminLocal = CheminDans(Path.GetTempPath(), Path.Combine(Path.GetTempPath(), "CymeDorRemote_" + entete.TransfertId + "_reception.zip"));
         }
         else
         {
-            cheminLocal = Path.Combine(_dossierDestination, entete.CheminRelatif);
+            cheminLocal = CheminDans(_dossierDestination, Path.Combine(_dossierDestination, entete.CheminRelatif));
             string? dossierParent = Path.GetDirectoryName(cheminLocal);
             if (!string.IsNullOrEmpty(dossierParent))
             {
@@ -140,6 +143,19 @@ public class TransfertRecepteur
         {
             TerminerFichierCourantSiOuvert();
         }
+    }
+
+    /// <summary>Rend le chemin s'il reste dans le dossier donne ; un chemin annonce absolu ou
+    /// remontant avec ".." au-dessus de ce dossier est refuse.</summary>
+    private static string CheminDans(string dossier, string chemin)
+    {
+        string racine = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dossier));
+        string complet = Path.GetFullPath(chemin);
+        if (complet != racine && !complet.StartsWith(racine + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+        {
+            throw new InvalidDataException("Chemin hors du dossier de reception : " + chemin);
+        }
+        return chemin;
     }
 
     private void EcrireBloc(byte[] donnees)
