@@ -39,7 +39,17 @@ public static class HtmlVersFlowDocument
 
             // A synthetic root lets a fragment with several top-level nodes, or none, parse as one
             // document; malformed markup throws here and falls to the plain-text fallback.
-            var element = XDocument.Parse($"<racine>{xhtml}</racine>").Root!;
+            var element = XDocument.Parse($"<racine>{xhtml}</racine>", LoadOptions.PreserveWhitespace).Root!;
+            // Whitespace-only text is kept only between two inline elements, where it separates
+            // their words; next to a block, a line break or an element's edge it is dropped.
+            foreach (var blanc in element.DescendantNodes().OfType<XText>()
+                .Where(t => t.Value.Trim(' ', '\t', '\r', '\n') == ""
+                    && !(t.PreviousNode is XElement { Name.LocalName: not ("p" or "ul" or "ol" or "li" or "br") }
+                        && t.NextNode is XElement { Name.LocalName: not ("p" or "ul" or "ol" or "li" or "br") }))
+                .ToList())
+            {
+                blanc.Remove();
+            }
             // Accumulates loose top-level text and inline elements that sit outside any <p> or
             // list, so they end up grouped into one paragraph.
             Paragraph? paragraphe = null;

@@ -200,11 +200,11 @@ public partial class MainWindow : Window
             var onglet = _onglets.FirstOrDefault(o => o.SessionId == msg.SessionId);
             onglet?.Session.RecevoirReponse(msg.Sdp);
         });
-        _signalisation.CandidatIceRecu += msg =>
+        _signalisation.CandidatIceRecu += msg => Dispatcher.Invoke(() =>
         {
             var onglet = _onglets.FirstOrDefault(o => o.SessionId == msg.SessionId);
             onglet?.Session.AjouterCandidatIce(msg.Candidate, msg.SdpMid, msg.SdpMLineIndex);
-        };
+        });
         _signalisation.SessionTerminee += sessionId => Dispatcher.Invoke(() => TerminerSessionParId(sessionId));
         _signalisation.CompteRevoque += () => Dispatcher.Invoke(TraiterCompteRevoque);
         try
@@ -1887,6 +1887,11 @@ public partial class MainWindow : Window
             TxtNouveauGroupe.Text = "";
             await RafraichirListeGroupesAsync();
         }
+        catch (Exception ex)
+        {
+            TxtStatutGroupes.Text = "";
+            SignalerAnomalie($"Impossible de créer le groupe : {ex.Message}");
+        }
         finally
         {
             BtnCreerGroupe.IsEnabled = true;
@@ -2282,7 +2287,10 @@ public partial class MainWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
-        _ongletActif?.Session.Dispose();
+        foreach (var onglet in _onglets.ToList())
+        {
+            onglet.Session.Dispose();
+        }
         _partageEcranMutualise.ArreterTout();
         _signalisation?.DisposeAsync();
         base.OnClosed(e);
