@@ -83,10 +83,10 @@ public class TransfertRecepteur
                 {
                     // Le fichier recu est un zip : on le decompresse a la destination finale.
                     string cheminZip = _cheminFichierCourant;
-                    string cheminExtraction = Path.Combine(_dossierDestination, _nomRacineAnnoncee ?? "");
+                    string cheminExtraction = CheminDans(_dossierDestination, _nomRacineAnnoncee ?? "");
                     try
                     {
-                        ZipFile.ExtractToDirectory(cheminZip, CheminDans(_dossierDestination, cheminExtraction), overwriteFiles: true);
+                        ZipFile.ExtractToDirectory(cheminZip, cheminExtraction, overwriteFiles: true);
                     }
                     finally
                     {
@@ -120,11 +120,11 @@ public class TransfertRecepteur
         if (_transfertCompresse)
         {
             // Fichier compresse : on le recoit tel quel (zip) en temporaire, extraction apres FIN.
-            cheminLocal = CheminDans(Path.GetTempPath(), Path.Combine(Path.GetTempPath(), "CymeDorRemote_" + entete.TransfertId + "_reception.zip"));
+            cheminLocal = CheminDans(Path.GetTempPath(), "CymeDorRemote_" + entete.TransfertId + "_reception.zip");
         }
         else
         {
-            cheminLocal = CheminDans(_dossierDestination, Path.Combine(_dossierDestination, entete.CheminRelatif));
+            cheminLocal = CheminDans(_dossierDestination, entete.CheminRelatif);
             string? dossierParent = Path.GetDirectoryName(cheminLocal);
             if (!string.IsNullOrEmpty(dossierParent))
             {
@@ -145,10 +145,11 @@ public class TransfertRecepteur
         }
     }
 
-    /// <summary>Rend le chemin s'il reste dans le dossier donne ; un chemin annonce absolu ou
-    /// remontant avec ".." au-dessus de ce dossier est refuse.</summary>
-    private static string CheminDans(string dossier, string chemin)
+    /// <summary>Rend le chemin du nom annonce dans le dossier donne ; un nom absolu ou remontant
+    /// avec ".." au-dessus de ce dossier est refuse.</summary>
+    private static string CheminDans(string dossier, string nomAnnonce)
     {
+        string chemin = Path.Combine(dossier, nomAnnonce);
         string racine = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dossier));
         string complet = Path.GetFullPath(chemin);
         if (complet != racine && !complet.StartsWith(racine + Path.DirectorySeparatorChar, StringComparison.Ordinal))

@@ -42,10 +42,9 @@ public static class HtmlVersFlowDocument
             var element = XDocument.Parse($"<racine>{xhtml}</racine>", LoadOptions.PreserveWhitespace).Root!;
             // Whitespace-only text is kept only between two inline elements, where it separates
             // their words; next to a block, a line break or an element's edge it is dropped.
+            static bool EstEnLigne(XNode? n) => n is XElement { Name.LocalName: not ("p" or "ul" or "ol" or "li" or "br") };
             foreach (var blanc in element.DescendantNodes().OfType<XText>()
-                .Where(t => t.Value.Trim(' ', '\t', '\r', '\n') == ""
-                    && !(t.PreviousNode is XElement { Name.LocalName: not ("p" or "ul" or "ol" or "li" or "br") }
-                        && t.NextNode is XElement { Name.LocalName: not ("p" or "ul" or "ol" or "li" or "br") }))
+                .Where(t => t.Value.Trim(' ', '\t', '\r', '\n') == "" && !(EstEnLigne(t.PreviousNode) && EstEnLigne(t.NextNode)))
                 .ToList())
             {
                 blanc.Remove();
