@@ -274,7 +274,7 @@ public static class HtmlVersFlowDocument
         var style = elt.Attribute("style")?.Value;
         if (style is not null)
         {
-            police = AppliquerStyle_ExtrairePoliceBrute(style);
+            police = ExtrairePoliceBrute(style);
         }
         if (police is null)
         {
@@ -294,7 +294,7 @@ public static class HtmlVersFlowDocument
         return niveau;
     }
 
-    private static string? AppliquerStyle_ExtrairePoliceBrute(string style)
+    private static string? ExtrairePoliceBrute(string style)
     {
         foreach (var declaration in style.Split(';', System.StringSplitOptions.RemoveEmptyEntries))
         {

@@ -6,7 +6,7 @@ namespace GalmeVio.Core;
 /// <summary>
 /// Service central de capture d'écran : maintient une seule instance de
 /// <see cref="CymeDorRemoteWindowsShared.ScreenCaptureService"/> quel que soit le nombre
-/// d'abonnés. Les affichages s'y abonnent via <see cref="S_Abonner"/> et se font livrer
+/// d'abonnés. Les affichages s'y abonnent via <see cref="SAbonner"/> et se font livrer
 /// chaque cliché. La capture démarre au premier abonnement et s'arrête au dernier
 /// désabonnement (<see cref="SeDesabonner"/>).
 /// </summary>
@@ -24,7 +24,7 @@ public sealed class PartageEcranMutualiseService
 
     /// <summary>S'abonne aux clichés diffusés (<paramref name="gestionnaire"/>), démarrant, au
     /// premier abonnement, la capture mutualisée.</summary>
-    public void S_Abonner(Action<CymeDorRemoteWindowsShared.FrameCapturee> gestionnaire)
+    public void SAbonner(Action<CymeDorRemoteWindowsShared.FrameCapturee> gestionnaire)
     {
         lock (_verrou)
         {

@@ -245,7 +245,7 @@ public class WebRtcSession : IDisposable
             return;
         }
         PartageEcranActif = true;
-        _partageEcranMutualise.S_Abonner(OnFramePropreEcranCapturee);
+        _partageEcranMutualise.SAbonner(OnFramePropreEcranCapturee);
         var okEnvoi = EnvoyerTexte("PARTAGE_ECRAN_DEBUT");
         Diagnostic?.Invoke("[diag] Partage ecran demarre localement, capture (mutualisee) demandee, message PARTAGE_ECRAN_DEBUT " + (okEnvoi ? "envoye" : "NON envoye (canal controle ferme)") + ".");
     }

@@ -576,8 +576,7 @@ public partial class MainWindow : Window
 
             case "ECHEC_DESACTIVATION":
                 var motifDesactivation = parties.Length > 1 ? parties[1] : "raison inconnue";
-                var messageEchecDesactivation = $"Échec de la désactivation : {motifDesactivation}";
-                SignalerAnomalie(messageEchecDesactivation);
+                SignalerAnomalie($"Échec de la désactivation : {motifDesactivation}");
                 RafraichirVueAccesNonSurveille();
                 break;
         }
@@ -642,8 +641,7 @@ public partial class MainWindow : Window
     private async void FermerOnglet_Click(object sender, MouseButtonEventArgs e)
     {
         e.Handled = true;
-        var elementData = (sender as FrameworkElement)?.DataContext;
-        if (elementData is not SessionOnglet onglet) return;
+        if ((sender as FrameworkElement)?.DataContext is not SessionOnglet onglet) return;
 
         if (_signalisation is not null)
         {
@@ -1699,20 +1697,20 @@ public partial class MainWindow : Window
 
     private async void BtnSupprimerPostesCoches_Click(object sender, MouseButtonEventArgs e)
     {
-        var cochs = _postesCompte.Where(p => p.EstCoche).ToList();
-        if (cochs.Count == 0)
+        var postesCoches = _postesCompte.Where(p => p.EstCoche).ToList();
+        if (postesCoches.Count == 0)
         {
             MessageBox.Show(this, "Cochez au moins un poste dans la liste avant de supprimer.", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
-        var libelles = string.Join(", ", cochs.Select(p => p.Affiche));
+        var libelles = string.Join(", ", postesCoches.Select(p => p.Affiche));
         var confirmation = MessageBox.Show(this,
-            $"Supprimer {cochs.Count} poste(s) de la liste ({libelles}) ?\n\nCeci retire uniquement le poste de votre compte. L'accès non surveillé éventuellement actif sur ces postes n'est PAS coupé par cette action.",
+            $"Supprimer {postesCoches.Count} poste(s) de la liste ({libelles}) ?\n\nCeci retire uniquement le poste de votre compte. L'accès non surveillé éventuellement actif sur ces postes n'est PAS coupé par cette action.",
             "Supprimer", MessageBoxButton.YesNo, MessageBoxImage.Warning);
         if (confirmation != MessageBoxResult.Yes) return;
 
-        foreach (var poste in cochs)
+        foreach (var poste in postesCoches)
         {
             try
             {
@@ -1804,8 +1802,8 @@ public partial class MainWindow : Window
 
     private async Task AffecterPostesCochesAuGroupeAsync(string groupId, string nomGroupe)
     {
-        var cochs = _postesCompte.Where(p => p.EstCoche).ToList();
-        foreach (var poste in cochs)
+        var postesCoches = _postesCompte.Where(p => p.EstCoche).ToList();
+        foreach (var poste in postesCoches)
         {
             try
             {
@@ -2103,7 +2101,7 @@ public partial class MainWindow : Window
 
         RangeeBandeauTitre.Height = new GridLength(0);
         RangeeOnglets.Height = new GridLength(0);
-        RangeeReserve1.Height = new GridLength(0);
+        RangeeMiseAJour.Height = new GridLength(0);
         RangeeStatut.Height = new GridLength(0);
         RangeeAnomalies.Height = new GridLength(0);
         RangeeDiagnostic.Height = new GridLength(0);
@@ -2129,7 +2127,7 @@ public partial class MainWindow : Window
 
         RangeeBandeauTitre.Height = new GridLength(60);
         RangeeOnglets.Height = GridLength.Auto;
-        RangeeReserve1.Height = GridLength.Auto;
+        RangeeMiseAJour.Height = GridLength.Auto;
         RangeeStatut.Height = GridLength.Auto;
         RangeeAnomalies.Height = GridLength.Auto;
         RangeeDiagnostic.Height = GridLength.Auto;
