@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using GalmeVio.Core;
 using GalmeVio.WpfUI;
 
@@ -8,19 +7,13 @@ internal static class Program
 {
     private const string NomMutex = @"Global\GalmeVio_InstanceUnique";
 
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(IntPtr hWnd);
-
     [STAThread]
     private static void Main()
     {
         // The Global\ prefix makes the mutex visible across user sessions. The using keeps
         // ownership until Main returns, so the claim lasts for the whole message loop.
-        using var m = new Mutex(true, NomMutex, out bool ouCreeee);
-        if (!ouCreeee)
+        using var mutex = new Mutex(true, NomMutex, out bool premiereInstance);
+        if (!premiereInstance)
         {
             // Une autre instance tourne déjà : ramène sa fenêtre au premier plan puis sort.
             RamenerInstanceExistanteAuPremierPlan();
@@ -59,7 +52,7 @@ internal static class Program
                     continue;
                 if (p.MainWindowHandle != IntPtr.Zero)
                 {
-                    // 9 restores a minimized window; without it the focused window would stay
+                    // SW_RESTORE restores a minimized window; without it the focused window would stay
                     // minimized.
                     NativeMethods.ShowWindow(p.MainWindowHandle, NativeMethods.SW_RESTORE);
                     NativeMethods.SetForegroundWindow(p.MainWindowHandle);
