@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace GalmeVio.Data;
 
-/// <summary>Compte email sauvegardé ("Me rappeler de moi"), JSON en AppData\Local\CymeDor\RemoteControl (lot 8g.1).</summary>
+/// <summary>Compte email sauvegardé ("Me rappeler de moi"), JSON en AppData\Local\CymeDor\RemoteControl.</summary>
 public record CompteMemorise(string Email, string Identifiant = "");
 
 /// <summary>

@@ -9,7 +9,7 @@ using System.Text.Json;
 namespace GalmeVio.Data;
 
 /// <summary>
-/// Mot de passe mémorisé pour un identifiant, associé à un compte (lot 8g.1). Le
+/// Mot de passe mémorisé pour un identifiant, associé à un compte. Le
 /// mot de passe est protégé via ProtectedData (DPAPI, CurrentUser).
 /// </summary>
 public record EmpreinteEntry(string Compte, string Identifiant, string MotDePasseProtege);

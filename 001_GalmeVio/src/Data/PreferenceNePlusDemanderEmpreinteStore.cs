@@ -5,7 +5,7 @@ namespace GalmeVio.Data;
 
 /// <summary>
 /// Préférence « ne plus demander la confirmation de mémorisation du mot de passe »
-/// (lot 8g.1). Non chiffrée : ce n'est pas un secret, un simple fichier marqueur
+/// Non chiffrée : ce n'est pas un secret, un simple fichier marqueur
 /// dans AppData\Local\CymeDor\RemoteControl\.
 /// </summary>
 public static class PreferenceNePlusDemanderEmpreinteStore
