@@ -52,8 +52,8 @@ internal static class Program
                     continue;
                 if (p.MainWindowHandle != IntPtr.Zero)
                 {
-                    // SW_RESTORE restores a minimized window; without it the focused window would stay
-                    // minimized.
+                    // SW_RESTORE restores a minimized window; without it the focused window would
+                    // stay minimized.
                     NativeMethods.ShowWindow(p.MainWindowHandle, NativeMethods.SW_RESTORE);
                     NativeMethods.SetForegroundWindow(p.MainWindowHandle);
                     return;
